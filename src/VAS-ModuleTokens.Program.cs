@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using System.IO.Compression;
@@ -91,7 +92,7 @@ namespace VASConv
         static object FromByteArray(byte[] ba)
         {
             using (var ms = new MemoryStream(ba))
-                return new BinaryFormatter().Deserialize(ms);
+                return new BinaryFormatter { Binder = new SettingsBinder() }.Deserialize(ms);
         }
 
         static void CopyTo(Stream src, Stream dest)
@@ -114,6 +115,23 @@ namespace VASConv
         {
             return args.SingleOrDefault(ara => { return ("--" + Name == new string(ara.TakeWhile(k => k != '=').ToArray())); })?
                 .Split(new char[] { '=' }, 2).ElementAtOrDefault(1)?.Trim('\"');
+        }
+    }
+
+    class SettingsBinder : SerializationBinder
+    {
+        static readonly Type[] allowedTypes =
+        {
+            typeof(List<Tuple<string, Type, object>>), typeof(Tuple<string, Type, object>), Type.GetType("System.UnitySerializationHolder"),
+            typeof(string), typeof(Guid), typeof(DateTime), typeof(System.Drawing.Point), typeof(System.Drawing.Size), typeof(System.Windows.Point), typeof(System.Windows.Size)
+        };
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            var type = Type.GetType(typeName + ", " + assemblyName);
+            if (type != null && (type.IsPrimitive || type.IsEnum || allowedTypes.Contains(type)))
+                return type;
+            throw new SerializationException(typeName + " is not a settings type");
         }
     }
 

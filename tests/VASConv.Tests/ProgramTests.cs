@@ -86,6 +86,10 @@ namespace VASConv.Tests
             File.WriteAllText(input, "not a settings file");
             Assert.Equal("-2", Run(input, output));
             Assert.False(File.Exists(output));
+
+            WriteSettings(new List<Tuple<string, Type, object>> { Entry("int", 42), Entry("version", new Version(1, 2)) });
+            Assert.Equal("-2", Run(input, output));
+            Assert.False(File.Exists(output));
         }
     }
 }
