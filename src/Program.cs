@@ -113,7 +113,7 @@ namespace VASConv
 
         static string ParseArgument(string[] args, string Name)
         {
-            return args.SingleOrDefault(ara => { return ("--" + Name == new string(ara.TakeWhile(k => k != '=').ToArray())); })?
+            return args.SingleOrDefault(arg => { return ("--" + Name == new string(arg.TakeWhile(k => k != '=').ToArray())); })?
                 .Split(new char[] { '=' }, 2).ElementAtOrDefault(1)?.Trim('\"');
         }
     }
